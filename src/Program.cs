@@ -7,9 +7,10 @@ public static class Program
     {
         if (Argument(args, "--apply-launcher-update") is { } planPath)
             return await LauncherSelfUpdater.ApplyAsync(planPath);
+        string? shown = null;
         if (!args.Contains("--skip-launcher-update-once") &&
             await LauncherSelfUpdater.TryStartAsync(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName,
-                (text, _) => Console.WriteLine(text)))
+                (text, _) => { if (text != shown) Console.WriteLine(shown = text); }))
             return 0;
         Console.WriteLine($"ZensaVan launcher {LauncherSelfUpdater.CurrentVersion}");
         if (Argument(args, "--launcher-update-health-file") is { } healthPath &&
