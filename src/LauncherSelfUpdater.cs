@@ -155,7 +155,7 @@ public static class LauncherSelfUpdater
         string stage = Path.GetDirectoryName(Path.GetFullPath(planPath))!;
         string installed = "";
         LauncherUpdatePlan? plan = null;
-        Process? childExitWatcher = null;
+        Process? child = null;
         bool parentExited = false;
         bool moved = false;
         FileStream? applyLock = null;
@@ -202,8 +202,7 @@ public static class LauncherSelfUpdater
             info.ArgumentList.Add("--launcher-update-health-file"); info.ArgumentList.Add(healthPath);
             info.ArgumentList.Add("--launcher-update-health-token"); info.ArgumentList.Add(plan.HealthToken);
             info.ArgumentList.Add("--skip-launcher-update-once");
-            Process child = Process.Start(info) ?? throw new IOException("Cannot start updated launcher.");
-            childExitWatcher = child;
+            child = Process.Start(info) ?? throw new IOException("Cannot start updated launcher.");
             DateTime deadline = DateTime.UtcNow.AddSeconds(60); bool healthy = false;
             while (DateTime.UtcNow < deadline && !child.HasExited)
             {
@@ -233,11 +232,11 @@ public static class LauncherSelfUpdater
             {
                 if (moved && installed != "" && plan != null)
                 {
-                    if (childExitWatcher is { HasExited: false })
+                    if (child is { HasExited: false })
                     {
-                        childExitWatcher.Kill();
+                        child.Kill();
                         using CancellationTokenSource exitTimeout = new(TimeSpan.FromSeconds(15));
-                        await childExitWatcher.WaitForExitAsync(exitTimeout.Token);
+                        await child.WaitForExitAsync(exitTimeout.Token);
                     }
                     if (!EqualHash(await Sha256Async(installed), plan.TargetSha256) ||
                         !EqualHash(await Sha256Async(backup), plan.CurrentSha256))
@@ -269,7 +268,7 @@ public static class LauncherSelfUpdater
             }
             return 1;
         }
-        finally { childExitWatcher?.Dispose(); applyLock?.Dispose(); }
+        finally { child?.Dispose(); applyLock?.Dispose(); }
     }
 
     public static void WriteHealthReceipt(string healthPath, string token)
