@@ -8,10 +8,9 @@ version=${1:?usage: stubs/release-server.sh VERSION}
 here=$(cd "$(dirname "$0")" && pwd)
 work=$here/release-server
 site=$work/www/updates/launcher
-rid=win-x64; [ "$(uname -m)" = aarch64 ] && rid=win-arm64
 
 rm -rf "$work/www" "$work/publish"; mkdir -p "$site"
-dotnet publish "$here/../src" -r "$rid" --self-contained -p:PublishSingleFile=true \
+dotnet publish "$here/../src" -r win-x64 --self-contained -p:PublishSingleFile=true \
     -p:EnableCompressionInSingleFile=true -p:Version="$version" -o "$work/publish"
 exe=ZensaVan-$version.exe
 cp "$work/publish/ZensaVan.exe" "$site/$exe"
